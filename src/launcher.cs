@@ -202,8 +202,9 @@ namespace McBrowserLauncher
         private void OnEngineExited(object sender, EventArgs e)
         {
             int code = 0;
-            // ExitCode can throw once the Process is gone, so the log then shows 0.
-            try { code = engine.ExitCode; } catch { }
+            // sender is the engine that stopped: on restart or exit the field is already null or
+            // holds the next one. ExitCode can throw, and the log then shows 0.
+            try { code = ((Process)sender).ExitCode; } catch { }
             Log("==== Motor detenido (código " + code + ") ====");
             // Exits caused by StopEngine during restart or shutdown should not raise the crash
             // balloon or the port dialog.
@@ -274,14 +275,16 @@ namespace McBrowserLauncher
             if (pid <= 0) return true; // ya libre
             try
             {
-                Process p = Process.GetProcessById(pid);
-                string nm = p.ProcessName.ToLowerInvariant();
-                // Seguridad: solo cerrar si es un proceso Python (no el navegador ni otra app del usuario).
-                if (nm == "python" || nm == "pythonw")
+                using (Process p = Process.GetProcessById(pid))
                 {
-                    Log("[INFO] Liberando puerto 4000 (PID " + pid + ")");
-                    p.Kill();
-                    p.WaitForExit(3000);
+                    string nm = p.ProcessName.ToLowerInvariant();
+                    // Seguridad: solo cerrar si es un proceso Python (no el navegador ni otra app del usuario).
+                    if (nm == "python" || nm == "pythonw")
+                    {
+                        Log("[INFO] Liberando puerto 4000 (PID " + pid + ")");
+                        p.Kill();
+                        p.WaitForExit(3000);
+                    }
                 }
             }
             catch (Exception ex)
@@ -304,9 +307,11 @@ namespace McBrowserLauncher
             foreach (string raw in outp.Split('\n'))
             {
                 string line = raw.Trim();
-                if (!line.Contains("LISTENING")) continue;
                 string[] cols = line.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
                 if (cols.Length < 5) continue;
+                // netstat prints the state in the display language, so a listener is told by its
+                // foreign port 0 instead.
+                if (!cols[2].EndsWith(":0")) continue;
                 // cols[1] is the local address. The leading colon keeps ":14000" from matching,
                 // while "[::]:4000" still matches.
                 if (!cols[1].EndsWith(":4000")) continue;

@@ -122,12 +122,21 @@ namespace McBrowserLauncher.Tests
             Assert.True(Eventually(() => ReadLog().Contains("==== Motor detenido (código " + engine.ExitCode + ") ===="), 5));
         }
 
-        [Fact]
-        public void StalePythonOnThePortIsKilledAndTheEngineStarts()
+        // netstat prints the state in the display language; the stand-in takes it from the locale.
+        // A launcher that misses the stale engine ends in a dialog, so it runs as a child.
+        [Theory]
+        [InlineData("C.UTF-8")]
+        [InlineData("es_ES.UTF-8")]
+        public void StalePythonOnThePortIsKilledAndTheEngineStarts(string locale)
         {
             Process stale = Hold(Path.Combine(Dir, "runtime", "python.exe"));
-            StartLauncher();
-            Assert.True(stale.WaitForExit(5000));
+            Environment.SetEnvironmentVariable("LC_ALL", locale);
+            Run("mono", "McBrowserLauncher.exe");
+            Environment.SetEnvironmentVariable("LC_ALL", null);
+            Assert.True(stale.WaitForExit(20000));
+            Assert.True(Eventually(() => Program.EngineAlive(1000), 15));
+            // The child's engine, which killing the child leaves running.
+            started.AddRange(Process.GetProcessesByName("python"));
             Assert.Contains("[INFO] Liberando puerto 4000 (PID " + stale.Id + ")", ReadLog());
         }
 
